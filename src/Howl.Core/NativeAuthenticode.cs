@@ -60,7 +60,8 @@ public static class NativeAuthenticode
         if (!long.TryParse(handle, out var value)) return 3;
         var fileInfo = new WintrustFileInfo
         {
-            Size = (uint)Marshal.SizeOf<WintrustFileInfo>(), FilePath = "", File = (nint)value
+            // wintrust reads the file through the handle; the name must only be there.
+            Size = (uint)Marshal.SizeOf<WintrustFileInfo>(), FilePath = "HowlSetup.exe", File = (nint)value
         };
         var info = Marshal.AllocHGlobal(Marshal.SizeOf<WintrustFileInfo>());
         try

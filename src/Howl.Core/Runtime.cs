@@ -96,13 +96,15 @@ public sealed class RuntimeSelection(ClashApiClient clash)
             if (!carryLastOkUpTo) _lastOk = null;
             try
             {
-                var saved = JsonNode.Parse(File.ReadAllText(PreferencePath))!;
-                ProfileId = saved["profileId"]!.GetValue<string>();
-                _preference = saved["target"]!.GetValue<string>();
-                PreferenceKnown = Persisted = true;
+                var saved = JsonNode.Parse(File.ReadAllText(PreferencePath));
+                if (saved?["target"]?.GetValue<string>() is { } target)
+                {
+                    (ProfileId, _preference) = (saved["profileId"]?.GetValue<string>() ?? "", target);
+                    PreferenceKnown = Persisted = true;
+                }
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException
-                                          or NullReferenceException or InvalidOperationException) { }
+                                          or InvalidOperationException) { }
         }
     }
 
@@ -256,7 +258,7 @@ public sealed class RuntimeSelection(ClashApiClient clash)
                 var value = await work(operation.Cancellation.Token);
                 Update(operation, completed(value) ? ProbeOperationStatus.Completed : ProbeOperationStatus.NotCompleted, value);
             }
-            catch (Exception e) when (e is HttpRequestException or OperationCanceledException or JsonException)
+            catch (Exception)
             {
                 Update(operation, ProbeOperationStatus.NotCompleted, null);
             }
@@ -274,11 +276,7 @@ public sealed class RuntimeSelection(ClashApiClient clash)
     /// <summary>A new session: every pending operation ends as stale.</summary>
     private void NewSession()
     {
-        foreach (var operation in _operations.Values)
-        {
-            operation.Cancellation.Cancel();
-            operation.Result = operation.Result with { Status = ProbeOperationStatus.Stale };
-        }
+        foreach (var operation in _operations.Values) operation.Cancellation.Cancel();
         _operations.Clear();
         Session = Guid.NewGuid().ToString("N");
         _sessionStartedAt = Environment.TickCount64;
