@@ -224,10 +224,9 @@ public sealed class RuntimeSelection(ClashApiClient clash)
 
     private static readonly ProbeOperationResult Stale = new(ProbeOperationStatus.Stale, null, null);
 
-    private sealed class Operation(string? peer, string session, Guid requestId, ProbeOperationResult result)
+    private sealed class Operation(string? peer, Guid requestId, ProbeOperationResult result)
     {
         public string? Peer { get; } = peer;
-        public string Session { get; } = session;
         public Guid RequestId { get; } = requestId;
         public ProbeOperationResult Result { get; set; } = result;
         public CancellationTokenSource Cancellation { get; } = new();
@@ -235,7 +234,7 @@ public sealed class RuntimeSelection(ClashApiClient clash)
 
     private Operation? Find(string? peer, string session, string token) =>
         session == Session && _operations.TryGetValue(token, out var operation)
-        && operation.Peer == peer && operation.Session == session ? operation : null;
+        && operation.Peer == peer ? operation : null;
 
     private ProbeOperationResult Submit(string? peer, string session, Guid requestId, long createdAtMs,
         Func<CancellationToken, Task<ProbeValue>> work, Func<ProbeValue, bool> completed)
@@ -247,7 +246,7 @@ public sealed class RuntimeSelection(ClashApiClient clash)
             if (_operations.Values.FirstOrDefault(o => o.Peer == peer && o.RequestId == requestId) is { } known)
                 return known.Result;
             var token = Guid.NewGuid().ToString("N");
-            operation = new Operation(peer, session, requestId, new(ProbeOperationStatus.Queued, token, null));
+            operation = new Operation(peer, requestId, new(ProbeOperationStatus.Queued, token, null));
             _operations[token] = operation;
         }
         _ = Task.Run(async () =>
