@@ -140,8 +140,7 @@ public class CoreSessionTests
         await Harness.Eventually(() => Task.FromResult(State().Contains(blocked)));
         Assert.Contains($"rule name=Howl kill switch dir=out action=allow program={CoreProcess.CoreExePath}", State());
         await Harness.Eventually(() => Task.FromResult(harness.Core.Pid is not 0 && harness.Core.Pid != pid
-            && State().Contains("policy=blockinbound,allowoutbound")));
-        Assert.DoesNotContain("rule name=", State());
+            && State().Contains("policy=blockinbound,allowoutbound") && !State().Contains("rule name=")));
 
         Process.GetProcessById(harness.Core.Pid).Kill();
         await Harness.Eventually(() => Task.FromResult(State().Contains(blocked)));
