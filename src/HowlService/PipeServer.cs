@@ -3,16 +3,17 @@ using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Howl.Core;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace HowlService;
 
-/// <summary>Named pipe server: lets the GUI control the core process via the service. Protocol: one request → one response..</summary>
-public sealed class PipeServer : Microsoft.Extensions.Hosting.BackgroundService
+/// <summary>Named pipe server: lets the GUI control the core process via the service. Protocol: one request → one response.</summary>
+public sealed class PipeServer : BackgroundService
 {
-    private readonly Microsoft.Extensions.Logging.ILogger<PipeServer> _log;
+    private readonly ILogger<PipeServer> _log;
     private readonly string _pipeName;
-    private readonly IServiceCommands _commandsImpl;
+    private readonly IServiceCommands _commands;
     private readonly Func<NamedPipeServerStream, bool> _authorize;
     private readonly Func<NamedPipeServerStream, string> _trustedPeer;
     private const int CommandQueueTimeoutMs = 3000;
@@ -22,7 +23,7 @@ public sealed class PipeServer : Microsoft.Extensions.Hosting.BackgroundService
     private int _createFailures;
     private int _nextHandlerId;
 
-    public PipeServer(Microsoft.Extensions.Logging.ILogger<PipeServer> log, CoreProcess core, WatchdogHost watchdog)
+    public PipeServer(ILogger<PipeServer> log, CoreProcess core, WatchdogHost watchdog)
         : this(
             log,
             "howl-service",
@@ -32,14 +33,14 @@ public sealed class PipeServer : Microsoft.Extensions.Hosting.BackgroundService
             true)
     {}
 
-    private PipeServer(Microsoft.Extensions.Logging.ILogger<PipeServer> log, string pipeName, IServiceCommands commands, Func<NamedPipeServerStream, bool> authorize, Func<NamedPipeServerStream, string> trustedPeer, bool production)
+    private PipeServer(ILogger<PipeServer> log, string pipeName, IServiceCommands commands, Func<NamedPipeServerStream, bool> authorize, Func<NamedPipeServerStream, string> trustedPeer, bool production)
     {
         if (!production && !ServiceProtocol.IsIsolatedTestPipe(pipeName)) throw new ArgumentException("Test pipe required");
         _authorize = authorize;
         _trustedPeer = trustedPeer;
         _log = log;
         _pipeName = pipeName;
-        _commandsImpl = commands;
+        _commands = commands;
     }
 
     private static string ProductionPeer(NamedPipeServerStream pipe)
@@ -90,7 +91,7 @@ public sealed class PipeServer : Microsoft.Extensions.Hosting.BackgroundService
         try { await sweep; } catch {}
     }
 
-    private readonly SemaphoreSlim _commands = new(1, 1);
+    private readonly SemaphoreSlim _commandSlot = new(1, 1);
     private readonly ConcurrentDictionary<int, (NamedPipeServerStream pipe, long start)> _inFlight = new();
     private readonly ConcurrentDictionary<NamedPipeServerStream, byte> _updateRequests = new();
 
@@ -157,7 +158,7 @@ public sealed class PipeServer : Microsoft.Extensions.Hosting.BackgroundService
         catch {}
         bool reliabilitySupported = false;
         if (authorized)
-            try { reliabilitySupported = _commandsImpl.ReliabilitySupported; }
+            try { reliabilitySupported = _commands.ReliabilitySupported; }
             catch {}
         await PipeFraming.WriteAsync(pipe, new ServiceHello(2, authorized, true) { ReliabilitySupported = reliabilitySupported }, readTimeout.Token);
         if (!authorized) return;
@@ -165,17 +166,17 @@ public sealed class PipeServer : Microsoft.Extensions.Hosting.BackgroundService
         if (req is null || req.Protocol != 2) return;
         if (!ReliabilityProtocol.IsCommand(req.Cmd)
             && !string.IsNullOrWhiteSpace(req.Lang))
-            Howl.Core.Loc.Use(req.Lang);
+            Loc.Use(req.Lang);
 
         ServiceResponse resp;
         try
         {
             // Startup cancellation reaches the active worker directly, without waiting for the command queue.
-            if (req.Cmd == "cancel-startup") _commandsImpl.CancelStartup(req);
+            if (req.Cmd == "cancel-startup") _commands.CancelStartup(req);
             // Explicit stop invalidates the current reliability owner immediately, without waiting
             // for the ordinary command queue.
-            if (req.Cmd == "stop") _commandsImpl.InvalidateReliability();
-            if (req.Cmd == "status") resp = _commandsImpl.Status();
+            if (req.Cmd == "stop") _commands.InvalidateReliability();
+            if (req.Cmd == "status") resp = _commands.Status();
             else if (ReliabilityProtocol.IsCommand(req.Cmd))
             {
                 if (!ReliabilityProtocol.Validate(req, Environment.TickCount64))
@@ -186,7 +187,7 @@ public sealed class PipeServer : Microsoft.Extensions.Hosting.BackgroundService
                     // Defense in depth: bound the peer text before it is used.
                     if (string.IsNullOrWhiteSpace(peer) || peer.Length > 256 || peer.Any(char.IsControl))
                         throw new ServiceAccessException();
-                    resp = _commandsImpl.Reliability(req, peer);
+                    resp = _commands.Reliability(req, peer);
                 }
             }
             // Update work is intentionally outside the global serialized command slot.
@@ -196,22 +197,22 @@ public sealed class PipeServer : Microsoft.Extensions.Hosting.BackgroundService
                 _updateRequests.TryAdd(pipe, 0);
                 try
                 {
-                    await UpdatePipeSession.RunAsync(pipe, req, _commandsImpl, ct);
+                    await UpdatePipeSession.RunAsync(pipe, req, _commands, ct);
                     return;
                 }
                 finally { _updateRequests.TryRemove(pipe, out _); }
             }
             else
             {
-                bool entered = await _commands.WaitAsync(CommandQueueTimeoutMs, ct);
+                bool entered = await _commandSlot.WaitAsync(CommandQueueTimeoutMs, ct);
                 if (!entered)
                 {
-                    // Can be a deadlocked/swollen service: the shell must not read this as "no connection".
-                    await PipeFraming.WriteAsync(pipe, new ServiceResponse(false, "stopped", 0, Howl.Core.Loc.T("err_service_busy"), true, null, null, null, null), ct);
+                    // Can be a deadlocked/hung service: the shell must not read this as "no connection".
+                    await PipeFraming.WriteAsync(pipe, new ServiceResponse(false, "stopped", 0, Loc.T("err_service_busy"), true, null, null, null, null), ct);
                     return;
                 }
-                try { resp = await _commandsImpl.ExecuteAsync(req, ct); }
-                finally { _commands.Release(); }
+                try { resp = await _commands.ExecuteAsync(req, ct); }
+                finally { _commandSlot.Release(); }
             }
         }
         catch (Exception) when (ReliabilityProtocol.IsCommand(req.Cmd))
