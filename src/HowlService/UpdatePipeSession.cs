@@ -69,10 +69,9 @@ internal static class UpdatePipeSession
             try
             {
                 AppEventLog.Log("обновление", $"version={UpdateProgressValidation.SafeVersion(request.UpdateVersion)}; phase=Checking");
-                var response = request.StreamUpdate
+                return request.StreamUpdate
                     ? await commands.PrepareUpdateWithProgressAsync(request, reporter, operation.Token)
                     : await commands.PrepareUpdateAsync(request, operation.Token);
-                return response;
             }
             catch (SignatureVerificationException failure)
             {
