@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 namespace HowlService;
@@ -7,9 +9,9 @@ internal static class ServiceProcessSecurity
 {
     private const int QueryLimitedInformation = 0x1000;
     private const uint DaclInformation = 4;
-    [System.Runtime.InteropServices.DllImport("kernel32.dll")] private static extern nint GetCurrentProcess();
-    [System.Runtime.InteropServices.DllImport("advapi32.dll", SetLastError = true)] private static extern bool GetKernelObjectSecurity(nint handle, uint information, byte[] descriptor, uint length, out uint needed);
-    [System.Runtime.InteropServices.DllImport("advapi32.dll", SetLastError = true)] private static extern bool SetKernelObjectSecurity(nint handle, uint information, byte[] descriptor);
+    [DllImport("kernel32.dll")] private static extern nint GetCurrentProcess();
+    [DllImport("advapi32.dll", SetLastError = true)] private static extern bool GetKernelObjectSecurity(nint handle, uint information, byte[] descriptor, uint length, out uint needed);
+    [DllImport("advapi32.dll", SetLastError = true)] private static extern bool SetKernelObjectSecurity(nint handle, uint information, byte[] descriptor);
     internal static byte[] BuildQueryableDescriptor(byte[] source)
     {
         if (source.Length > 64 * 1024) throw new InvalidOperationException("Unexpected process security descriptor");
@@ -18,10 +20,10 @@ internal static class ServiceProcessSecurity
         var users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
         // Already granted when an effective (not inherit-only) Allow ACE gives Users
         // query-limited-information access.
-        bool exact = acl.OfType<CommonAce>().Any(ace =>
+        bool granted = acl.OfType<CommonAce>().Any(ace =>
             ace.AceQualifier == AceQualifier.AccessAllowed && ace.SecurityIdentifier.Equals(users)
             && (ace.AccessMask & QueryLimitedInformation) != 0 && (ace.AceFlags & AceFlags.InheritOnly) == 0);
-        if (!exact)
+        if (!granted)
         {
             // Insert after the explicit ACEs and before the inherited ones.
             int at = 0;
@@ -41,11 +43,11 @@ internal static class ServiceProcessSecurity
             throw new UnauthorizedAccessException("Only the SYSTEM service configures its own process security.");
         nint process = GetCurrentProcess();
         GetKernelObjectSecurity(process, DaclInformation, null, 0, out uint needed);
-        if (needed > 64 * 1024 || needed == 0) throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+        if (needed > 64 * 1024 || needed == 0) throw new Win32Exception(Marshal.GetLastWin32Error());
         var binary = new byte[checked((int)needed)];
         if (!GetKernelObjectSecurity(process, DaclInformation, binary, needed, out _))
-            throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+            throw new Win32Exception(Marshal.GetLastWin32Error());
         if (!SetKernelObjectSecurity(process, DaclInformation, BuildQueryableDescriptor(binary)))
-            throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+            throw new Win32Exception(Marshal.GetLastWin32Error());
     }
 }
