@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Howl.Core;
 using Microsoft.Extensions.Logging;
 
@@ -36,7 +37,7 @@ public sealed class WatchdogHost : IAsyncDisposable
     private NodeCarousel? _carousel;
     private string? _clashKey;
 
-    /// <summary>The core runtime - institution continuity, carousel and diagnostics.
+    /// <summary>The core runtime - selection continuity, carousel and diagnostics.
     /// Rebuilt per session in <see cref="CurrentClash"/> and exposed through
     /// <see cref="Runtime"/> so the command path can use it.</summary>
     private readonly object _runtimeGate = new();
@@ -280,7 +281,7 @@ public sealed class WatchdogHost : IAsyncDisposable
         if (!_core.IsRunning || _core.ClashApi is not { } r) return false;
         try
         {
-            var parsed = System.Text.Json.Nodes.JsonNode.Parse(configJson) as System.Text.Json.Nodes.JsonObject;
+            var parsed = JsonNode.Parse(configJson) as JsonObject;
             var api = parsed is null ? null : ConfigBuilder.ReadClashApi(parsed);
             return api is { } a && a.Port == r.Port && a.Secret == r.Secret;
         }
