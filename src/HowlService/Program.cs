@@ -71,8 +71,8 @@ Run(args);
 namespace HowlService
 {
     /// <summary>
-    /// Headless-команды ядра из интервенций службы, без установок и выбора движка.
-    /// Одновременно состояние вотчдога, получаемое основной службой для GUI-питания.
+    /// Команды ядра, которые служба выполняет по запросам GUI, без установки и выбора движка.
+    /// Заодно отдает GUI состояние вотчдога.
     /// </summary>
     public sealed class CoreCommands(CoreProcess core, WatchdogHost watchdog) : IServiceCommands
     {
@@ -97,13 +97,13 @@ namespace HowlService
         }
 
         /// <summary>
-        /// Готовит проверенный staging обновления внутри защищенного свойства службы.
+        /// Готовит проверенный staging обновления внутри защищенного хранилища службы.
         /// Процесс ядра и состояние watchdog не затрагиваются. Файлы настроек
         /// не входят в этот путь и не могут быть переданы или перезаписаны.
         /// </summary>
-        public async Task<ServiceResponse> PrepareUpdateAsync(
+        public Task<ServiceResponse> PrepareUpdateAsync(
             ServiceRequest request,
-            CancellationToken ct) => await PrepareUpdateCoreAsync(request, null, ct);
+            CancellationToken ct) => PrepareUpdateCoreAsync(request, null, ct);
 
         /// <summary>
         /// Progress-вариант подготовки: исполнитель может передать стадии и
@@ -156,7 +156,7 @@ namespace HowlService
             };
 
         /// <summary>
-        /// Слот отменяется в любой момент, включая пока команда ждет сетевые захваты.
+        /// Слот отменяется в любой момент, в том числе пока команда ждет своей очереди.
         /// </summary>
         public void CancelStartup(ServiceRequest request) =>
             _startupAttempts.Cancel(request.StartupId, request.StartupExpires,
@@ -227,7 +227,7 @@ namespace HowlService
         }
 
         /// <summary>
-        /// Явная активная конфигурация GUI всегда ведет через профиль безопасности.
+        /// Конфигурация, переданная GUI, всегда проходит через политику безопасности.
         /// </summary>
         private async Task<ServiceResponse> StartCoreAsync(string config, bool? watchdogEnabled)
         {
